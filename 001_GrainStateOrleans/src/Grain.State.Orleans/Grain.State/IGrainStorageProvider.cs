@@ -1,0 +1,7 @@
+namespace Grain.State
+{
+    public interface IGrainStorageProvider : Orleans.Storage.IGrainStorage
+    {
+        string ProviderName { get; }
+    }
+}
