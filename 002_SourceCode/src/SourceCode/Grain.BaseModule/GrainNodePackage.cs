@@ -14,7 +14,7 @@ namespace Grain.BaseModule
     /// <summary>
     /// 更新node的包
     /// </summary>
-    [StorageProvider(ProviderName = "pelreViaCloudNodePackage")]
+    [StorageProvider(ProviderName = "NodePackageStorgeProvider")]
     public class NodePackage : Orleans.Grain<NodePackageServiceState>, INodePackage
     {
         private static readonly Regex SafePackagePattern = new Regex(@"^[A-Za-z0-9@/._~^-]+$");
