@@ -36,7 +36,7 @@ namespace Grain.State.SocketModule.StorgeProviders
             Function function_data = grainState.State as Function;
             using (IDbConnection conn = iDBFactory.Create())
             {
-                conn.Execute("delete [cloud].[Function] where id = @id", new { id = function_data.id });
+                conn.Execute("delete from [cloud].[Function] where id = @id", new { id = function_data.id });
                 iProducter.PublishAsync("scriptdelete", new KeyValuePair<string, string>(function_data.modulePath, string.Empty), true);
             }
             return Task.CompletedTask;
