@@ -79,6 +79,7 @@ module.exports.fail = function (callback) { callback(new Error('broken on purpos
             ICloudRunningFunction function = silo.Client.GetGrain<ICloudRunningFunction>(name);
             Assert.Equal(Row(name).id, (await function.Get()).id);
             Assert.Equal($"./CloudFunctions/{name}_module", await function.GetFunctionModulePath());
+            Assert.Equal(0, (await silo.Client.GetGrain<ICloudRunningFunction>("missing" + name).Get()).id);
         }
 
         [Fact]
@@ -109,9 +110,15 @@ module.exports.echo = function (callback, invoke, a, b) { callback(null, { resul
         [Fact]
         public async Task ModifyUpdatesTheScriptAndPublishesIt()
         {
-            string name = AddFunction("module.exports = function (callback) { callback(null, {}); };");
-            await silo.Client.GetGrain<ICloudRunningFunction>(name).Modify("changed");
+            string started = Path.Combine(Directory.GetCurrentDirectory(), Guid.NewGuid().ToString("N"));
+            string name = AddFunction($"module.exports = function (callback) {{ require('fs').writeFileSync('{started}', ''); setTimeout(callback, 2000, null, {{}}); }};");
+            ICloudRunningFunction function = silo.Client.GetGrain<ICloudRunningFunction>(name);
+            Task<MethodResult<object>> running = function.Invoke("");
+            await SiloFixture.Until(() => Task.FromResult(File.Exists(started)));
+            await function.Modify("changed");
+            await running;
             Assert.Equal("changed", Row(name).scriptContent);
+            Assert.Equal("changed", (await function.Get()).scriptContent);
             Assert.Contains(Producter.Published["scriptbudiler"], m => m.Key == $"./CloudFunctions/{name}" && m.Value == "changed");
         }
 

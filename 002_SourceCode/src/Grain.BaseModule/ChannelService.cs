@@ -37,7 +37,7 @@ namespace Grain.BaseModule
             if (!this.State.Topic.Subscribes.Contains(topic))
             {
                 this.State.Topic.Subscribes.Add(topic);
-                WriteStateAsync();
+                return WriteStateAsync();
             }
             return Task.CompletedTask;
         }
@@ -47,7 +47,7 @@ namespace Grain.BaseModule
             if (this.State.Topic.Subscribes.Contains(topic))
             {
                 this.State.Topic.Subscribes.Remove(topic);
-                WriteStateAsync();
+                return WriteStateAsync();
             }
 
             return Task.CompletedTask;
@@ -64,7 +64,7 @@ namespace Grain.BaseModule
             return Task.FromResult<string>(State.ChannelInfo?.ToString());
         }
 
-        public Task<bool> Notify(string message, string sendOfChannel)
+        public async Task<bool> Notify(string message, string sendOfChannel)
         {
             var currentChannel = this.GetPrimaryKeyString();
             var notifyMessage = new DBNotifyMessage();
@@ -79,7 +79,7 @@ namespace Grain.BaseModule
             }
             if (notifyMessage.id == 0)
             {
-                return Task.FromResult<bool>(false);
+                return false;
             }
             if (this.State.Onlines.Count > 0)
             {
@@ -98,8 +98,8 @@ namespace Grain.BaseModule
             sesstion.Message = message;
             sesstion.Time = DateTime.Now;
             this.State.SesstionList.Add(sendOfChannel, sesstion);
-            WriteStateAsync();
-            return Task.FromResult<bool>(true);
+            await WriteStateAsync();
+            return true;
         }
 
         public Task IntoChannel(string channel)
@@ -110,8 +110,7 @@ namespace Grain.BaseModule
                 sesstion.Count = 0;
                 sesstion.IsIntoChannel = true;
             }
-            WriteStateAsync();
-            return Task.CompletedTask;
+            return WriteStateAsync();
         }
 
         public Task OutChannel(string channel)
@@ -120,8 +119,7 @@ namespace Grain.BaseModule
             {
                 this.State.SesstionList[channel].IsIntoChannel = false;
             }
-            WriteStateAsync();
-            return Task.CompletedTask;
+            return WriteStateAsync();
         }
 
         public Task RemoveSesstionByChannel(string sendOfChannel)
@@ -130,8 +128,7 @@ namespace Grain.BaseModule
             {
                 this.State.SesstionList.Remove(sendOfChannel);
             }
-            WriteStateAsync();
-            return Task.CompletedTask;
+            return WriteStateAsync();
         }
 
         public Task GoOnline(string service)
@@ -140,8 +137,7 @@ namespace Grain.BaseModule
             {
                 this.State.Onlines.Add(service);
             }
-            WriteStateAsync();
-            return Task.CompletedTask;
+            return WriteStateAsync();
         }
 
         public Task Offline(string service)
@@ -150,8 +146,7 @@ namespace Grain.BaseModule
             {
                 this.State.Onlines.Remove(service);
             }
-            WriteStateAsync();
-            return Task.CompletedTask;
+            return WriteStateAsync();
         }
 
         public Task<bool> IsOnline()

@@ -23,9 +23,10 @@ namespace Grain.BaseModule
             this.iDBFactory = iDBFactory;
         }
 
-        public Task<Function> Get()
+        public async Task<Function> Get()
         {
-            return Task.FromResult<Function>(this.State);
+            await ReadStateAsync();
+            return this.State;
         }
 
         public Task<string> GetFunctionModulePath()

@@ -15,7 +15,7 @@ namespace Grain.BaseModule
             if (State.DatabaseConnaction.ContainsKey(title))
             {
                 State.DatabaseConnaction[title] = connaction;
-                WriteStateAsync();
+                return WriteStateAsync();
             }
             return Task.CompletedTask;
         }
@@ -29,8 +29,7 @@ namespace Grain.BaseModule
             {
                 State.DatabaseConnaction.Add(title, connaction);
             }
-            WriteStateAsync();
-            return Task.CompletedTask;
+            return WriteStateAsync();
         }
 
         public Task Remove(string title)
@@ -38,7 +37,7 @@ namespace Grain.BaseModule
             if (State.DatabaseConnaction.ContainsKey(title))
             {
                 State.DatabaseConnaction.Remove(title);
-                WriteStateAsync();
+                return WriteStateAsync();
             }
             return Task.CompletedTask;
         }

@@ -50,7 +50,7 @@ namespace Grain.State.SocketModule.StorgeProviders
             {
                 script_info = conn.QueryFirstOrDefault<Function>(@"select id,moduleName,modulePath,scriptContent from [cloud].[Function] where
                                         moduleName = @moduleName",
-                new { moduleName = key });
+                new { moduleName = key }) ?? script_info;
             }
             script_info.modulePath = $@"{script_info.modulePath}_module";
             grainState.State = script_info;
