@@ -27,8 +27,6 @@ namespace Grain.State.SocketModule
 
         public Task ReadStateAsync(string grainType, GrainReference grainReference, IGrainState grainState)
         {
-            string gradain_key = grainReference.GetPrimaryKeyString();
-
             Grain.State.BaseModule.StorgeStates.NodePackageServiceState db_data = new Grain.State.BaseModule.StorgeStates.NodePackageServiceState();
             grainState.State = db_data;
 

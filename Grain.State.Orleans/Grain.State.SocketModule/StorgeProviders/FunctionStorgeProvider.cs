@@ -64,7 +64,7 @@ namespace Grain.State.SocketModule.StorgeProviders
             using (IDbConnection conn = iDBFactory.Create())
             {
                 conn.Execute(@"update [cloud].[Function] set scriptContent=@script where id = @id",
-                new { script = (grainState.State as Function).scriptContent, id = (grainState.State as Function).id });
+                new { script = scriptContent, id = (grainState.State as Function).id });
                 iProducter.PublishAsync("scriptbudiler", new KeyValuePair<string, string>($@"./CloudFunctions/{key}", scriptContent), true);
             }
             return Task.CompletedTask;
